@@ -427,7 +427,7 @@ namespace RemovableStorage {
         /// <param name="driveLetter">ドライブレター</param>
         /// <returns>結果</returns>
         private bool DelUSBStorageSerials(string driveLetter) {
-            bool blnResult = false;
+            bool blnResult = dictPrevID.Remove(driveLetter);
             return blnResult;
         }
 

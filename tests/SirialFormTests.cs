@@ -1,0 +1,159 @@
+namespace RemovableStorage.Tests {
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using System.Reflection;
+    using System.Threading;
+    using System.Windows.Forms;
+    using Microsoft.Win32;
+    using RemovableStorage.Stubs;
+    using Xunit;
+
+    /// <summary>
+    /// Each test starts the program through its entry point, as the device host does, and plugs disks
+    /// through the host's delivery code into SirialForm's WndProc.
+    /// </summary>
+    public class SirialFormTests : IDisposable {
+        private const string FLASH = "USBSTOR\\DISK&VEN_ABC&PROD_FLASH&REV_1.00\\123456&0";
+        private static readonly byte[] KEY = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+        private static readonly byte[] IV = Enumerable.Range(100, 16).Select(i => (byte)i).ToArray();
+
+        private readonly string table = Path.GetTempFileName();
+        private readonly Thread program;
+        private readonly SirialForm form;
+
+        public SirialFormTests() {
+            Environment.SetEnvironmentVariable(DeviceHost.DISK_TABLE, table);
+            Registry.CurrentUser.DeleteSubKeyTree("Software\\RemovableStorage", false);
+            DeviceHost.WriteFormOpen(KEY, IV, DeviceHost.OpenFlagText());
+            program = DeviceHost.Start(new[] { Convert.ToBase64String(KEY) });
+            form = DeviceHost.WaitForForm();
+        }
+
+        public void Dispose() {
+            form.BeginInvoke(new MethodInvoker(form.Close));
+            Assert.True(program.Join(10000), "Main did not return after its form closed");
+            File.Delete(table);
+        }
+
+        /// <summary>The next open window other than SirialForm and the one given.</summary>
+        private static Form WaitForDialog(Form previous = null) {
+            for (int i = 0; i < 200; i++) {
+                try {
+                    Form dialog = Application.OpenForms.Cast<Form>()
+                        .FirstOrDefault(f => !(f is SirialForm) && f != previous && f.Visible);
+                    if (dialog != null) {
+                        return dialog;
+                    }
+                } catch (InvalidOperationException) {
+                    // OpenForms changed while it was read
+                }
+                Thread.Sleep(50);
+            }
+            throw new TimeoutException("no dialog opened");
+        }
+
+        private static void Finished(IAsyncResult delivery) {
+            Assert.True(delivery.AsyncWaitHandle.WaitOne(10000), "WndProc is still busy: a dialog is open");
+        }
+
+        private static SelectSubmit Submit(string productID, string serial, bool blnPhysical) {
+            SelectSubmit dialog = Assert.IsType<SelectSubmit>(WaitForDialog());
+            string text = string.Join("\n", dialog.Controls.OfType<Label>().Select(l => l.Text));
+            Assert.Contains("製品ID: " + productID + "\n", text + "\n");
+            Assert.Contains("シリアル番号: " + serial + "\n", text + "\n");
+            Assert.Equal(blnPhysical, dialog.BlnPhysical);
+            return dialog;
+        }
+
+        private static void Press(SelectSubmit dialog, IAsyncResult delivery, bool submit) {
+            IButtonControl button = submit ? dialog.AcceptButton : dialog.CancelButton;
+            dialog.Invoke(new MethodInvoker(((Button)button).PerformClick));
+            Finished(delivery);
+        }
+
+        private static void CloseMessage(string text, IAsyncResult delivery, int count) {
+            Form message = null;
+            for (int i = 0; i < count; i++) {
+                message = WaitForDialog(message);
+                Assert.Equal(text, message.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(message));
+                message.Invoke(new MethodInvoker(message.Close));
+            }
+            Finished(delivery);
+        }
+
+        private static RegistryKey Submitted(string serial) {
+            return Registry.CurrentUser.OpenSubKey("Software\\RemovableStorage\\Submit\\" + serial);
+        }
+
+        [Fact]
+        public void StartRunsHiddenFormWithIconAndReturnsOnClose() {
+            Assert.Equal(new System.Drawing.Size(16, 16), form.Icon.Size);
+            Assert.False(form.ShowInTaskbar);
+            Assert.Equal(0D, form.Opacity);
+            // Dispose closes the form and checks that Main returns.
+        }
+
+        [Fact]
+        public void ArrivalOpensDialogAndSubmitStoresDevice() {
+            IAsyncResult delivery = DeviceHost.Plug(form, "E:", FLASH);
+            Press(Submit("FLASH", "123456&0", false), delivery, true);
+            using (RegistryKey key = Submitted("123456&0")) {
+                Assert.Equal("FLASH", key.GetValue("ProductID"));
+                Assert.Equal(0, key.GetValue("Physical"));
+            }
+        }
+
+        [Fact]
+        public void CancelStoresNothingAndOnlyRemovalLetsTheSameDeviceOpenAgain() {
+            IAsyncResult delivery = DeviceHost.Plug(form, "E:", FLASH);
+            Press(Submit("FLASH", "123456&0", false), delivery, false);
+            Assert.Null(Submitted("123456&0"));
+
+            // The same device again on the same letter, without a removal: nothing opens.
+            Finished(DeviceHost.Send(form, SirialForm.DBT.DBT_DEVICEARRIVAL, "E:"));
+
+            Finished(DeviceHost.Unplug(form, "E:"));
+            delivery = DeviceHost.Plug(form, "E:", FLASH);
+            Press(Submit("FLASH", "123456&0", false), delivery, false);
+        }
+
+        [Fact]
+        public void ManagementScreenClosedUndecryptableOrUnreadableOpensNothing() {
+            File.WriteAllText(table, "\\\\.\\PHYSICALDRIVE1 USB " + FLASH + " E:\n");
+
+            DeviceHost.WriteFormOpen(KEY, IV, "closed");
+            Finished(DeviceHost.Send(form, SirialForm.DBT.DBT_DEVICEARRIVAL, "E:"));
+
+            // chkSecListFormOpen runs twice on each arrival, so each message shows twice.
+            DeviceHost.WriteFormOpen(KEY.Reverse().ToArray(), IV, DeviceHost.OpenFlagText());
+            CloseMessage("復号化失敗", DeviceHost.Send(form, SirialForm.DBT.DBT_DEVICEARRIVAL, "E:"), 2);
+
+            Registry.CurrentUser.DeleteSubKeyTree("Software\\RemovableStorage");
+            CloseMessage("起動チェック失敗", DeviceHost.Send(form, SirialForm.DBT.DBT_DEVICEARRIVAL, "E:"), 2);
+        }
+
+        [Fact]
+        public void WmiFindsScsiDiskNotIdeAndPartitionlessDiskSetsPhysical() {
+            File.WriteAllLines(table, new[] {
+                "\\\\.\\PHYSICALDRIVE1 USB USBSTOR\\DISK&VEN_ABC&PROD_EMPTY&REV_1.00\\111&0",
+                "\\\\.\\PHYSICALDRIVE2 IDE IDE\\DISKHDD\\222&0 F:",
+                "\\\\.\\PHYSICALDRIVE3 SCSI SCSI\\DISK&VEN_XYZ&PROD_CARD&REV_2.00\\333&0 G:",
+            });
+            Finished(DeviceHost.Send(form, SirialForm.DBT.DBT_DEVICEARRIVAL, "F:"));
+
+            IAsyncResult delivery = DeviceHost.Send(form, SirialForm.DBT.DBT_DEVICEARRIVAL, "G:");
+            Press(Submit("CARD", "333&0", true), delivery, true);
+            using (RegistryKey key = Submitted("333&0")) {
+                Assert.Equal(1, key.GetValue("Physical"));
+            }
+        }
+
+        [Fact]
+        public void PnpDeviceIDWithoutRevisionGivesEmptyProductID() {
+            IAsyncResult delivery = DeviceHost.Plug(form, "E:", "USBSTOR\\DISK&VEN_ABC&PROD_FLASH\\123456&0");
+            Press(Submit("", "123456&0", false), delivery, false);
+        }
+    }
+}
