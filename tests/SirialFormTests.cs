@@ -32,8 +32,18 @@ namespace RemovableStorage.Tests {
         }
 
         public void Dispose() {
-            form.BeginInvoke(new MethodInvoker(form.Close));
-            Assert.True(program.Join(10000), "Main did not return after its form closed");
+            // Closes the form, and any dialog that a failed test left in front of it, until Main returns.
+            for (int i = 0; i < 100 && program.IsAlive; i++) {
+                try {
+                    foreach (Form open in Application.OpenForms.Cast<Form>().ToArray()) {
+                        open.BeginInvoke(new MethodInvoker(open.Close));
+                    }
+                } catch (InvalidOperationException) {
+                    // OpenForms changed while it was read, or a form closed meanwhile
+                }
+                program.Join(100);
+            }
+            Assert.False(program.IsAlive, "Main did not return after its form closed");
             File.Delete(table);
         }
 
