@@ -1,6 +1,5 @@
 namespace RemovableStorage.Tests {
     using System;
-    using System.Collections.Generic;
     using System.IO;
     using System.Linq;
     using System.Reflection;
@@ -28,7 +27,7 @@ namespace RemovableStorage.Tests {
             Registry.CurrentUser.DeleteSubKeyTree("Software\\RemovableStorage", false);
             DeviceHost.WriteFormOpen(KEY, IV, DeviceHost.OpenFlagText());
             program = DeviceHost.Start(new[] { Convert.ToBase64String(KEY) });
-            form = DeviceHost.WaitForForm();
+            form = (SirialForm)DeviceHost.WaitForForm(f => f is SirialForm && f.IsHandleCreated);
         }
 
         public void Dispose() {
@@ -49,19 +48,7 @@ namespace RemovableStorage.Tests {
 
         /// <summary>The next open window other than SirialForm and the one given.</summary>
         private static Form WaitForDialog(Form previous = null) {
-            for (int i = 0; i < 200; i++) {
-                try {
-                    Form dialog = Application.OpenForms.Cast<Form>()
-                        .FirstOrDefault(f => !(f is SirialForm) && f != previous && f.Visible);
-                    if (dialog != null) {
-                        return dialog;
-                    }
-                } catch (InvalidOperationException) {
-                    // OpenForms changed while it was read
-                }
-                Thread.Sleep(50);
-            }
-            throw new TimeoutException("no dialog opened");
+            return DeviceHost.WaitForForm(f => !(f is SirialForm) && f != previous && f.Visible);
         }
 
         private static void Finished(IAsyncResult delivery) {
@@ -79,7 +66,7 @@ namespace RemovableStorage.Tests {
 
         private static void Press(SelectSubmit dialog, IAsyncResult delivery, bool submit) {
             IButtonControl button = submit ? dialog.AcceptButton : dialog.CancelButton;
-            dialog.Invoke(new MethodInvoker(((Button)button).PerformClick));
+            dialog.Invoke(new MethodInvoker(button.PerformClick));
             Finished(delivery);
         }
 

@@ -30,7 +30,7 @@ namespace RemovableStorage.Stubs {
             }
             byte[] key = Convert.FromBase64String(args[0]);
             Thread program = Start(args);
-            SirialForm form = WaitForForm();
+            SirialForm form = (SirialForm)WaitForForm(f => f is SirialForm && f.IsHandleCreated);
             string line;
             while (program.IsAlive && (line = Console.ReadLine()) != null) {
                 string[] words = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
@@ -62,16 +62,20 @@ namespace RemovableStorage.Stubs {
             return program;
         }
 
-        /// <summary>The program's hidden window, once its handle exists.</summary>
-        public static SirialForm WaitForForm() {
+        /// <summary>The first open form that matches, once there is one.</summary>
+        public static Form WaitForForm(Func<Form, bool> match) {
             for (int i = 0; i < 200; i++) {
-                SirialForm form = Application.OpenForms.OfType<SirialForm>().FirstOrDefault(f => f.IsHandleCreated);
-                if (form != null) {
-                    return form;
+                try {
+                    Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(match);
+                    if (form != null) {
+                        return form;
+                    }
+                } catch (InvalidOperationException) {
+                    // OpenForms changed while it was read
                 }
                 Thread.Sleep(50);
             }
-            throw new TimeoutException("SirialForm did not start");
+            throw new TimeoutException("no such form opened");
         }
 
         /// <summary>The text whose encryption marks the management screen open: SirialForm's own.</summary>
