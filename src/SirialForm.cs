@@ -52,6 +52,8 @@ namespace RemovableStorage {
             private uint reserved;    // 予約領域
             private uint unitmask;    // 影響を受けるデバイス(ビットマスク)
             private ushort flags;     // フラグ
+
+            private const uint DBT_DEVTYP_VOLUME = 0x00000002;  // ボリューム
             
             /// <summary>
             /// コンストラクタ
@@ -90,9 +92,10 @@ namespace RemovableStorage {
             /// </summary>
             /// <returns>ドライブレター (例 A:)</returns>
             public string GetDriveLetter() {
-                // A zero mask gives an empty string. This also happens when lParam was
-                // IntPtr.Zero, because every field then stays 0.
-                if (unitmask != 0) {
+                // A zero mask, or a header of another device type (whose bytes there are no unit
+                // mask), gives an empty string. This also happens when lParam was IntPtr.Zero,
+                // because every field then stays 0.
+                if (devicetype == DBT_DEVTYP_VOLUME && unitmask != 0) {
                     long bin = unitmask;
                     // bin & -bin keeps only the lowest set bit, and subtracting 1 turns it into a
                     // mask of all lower bits. Counting those bits gives the drive index. For
@@ -470,6 +473,7 @@ namespace RemovableStorage {
         /// <returns>sirial番号(PNPDeviceID)</returns>
         private string USBSerialFromDriveLetter(string strDriveLetter) {
             debugprint("USBSerialFromDriveLetter() start");
+            string strPhysicalPNPDeviceID = null;
             using (ManagementObjectSearcher mojWMISeacher = new ManagementObjectSearcher(
                 "root\\CIMV2", "SELECT * FROM Win32_DiskDrive Where InterfaceType='USB' or InterfaceType='SCSI'")) {
                 ManagementObjectCollection mocDiskDrives = mojWMISeacher.Get();
@@ -517,19 +521,16 @@ namespace RemovableStorage {
                                     return strPNPDeviceID;
                                 }
                                 
-                                // This branch runs only when the major version is at least 6 and
-                                // the minor at least 2, such as 6.2 or 6.3. There, a disk whose
-                                // PNP ID does not end in '0' and whose DeviceID contains
-                                // PHYSICALDRIVE is returned even when its letter differs from the
-                                // one asked for. An empty PNP ID makes Substring throw.
-                                if (Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 2) {
+                                // This branch runs from version 6.2 on. There, the first disk
+                                // whose PNP ID does not end in '0' and whose DeviceID contains
+                                // PHYSICALDRIVE is kept, and returned when no disk has the letter
+                                // asked for. An empty PNP ID makes Substring throw.
+                                if (Environment.OSVersion.Version >= new Version(6, 2)) {
                                     // PNPDeviceIDの末尾が0以外のとき
                                     if (strPNPDeviceID.Substring(strPNPDeviceID.Length - 1, 1) != "0") {
-                                        // PHYSICALDRIVEを含むならこれを返す
-                                        blnPhysical = strDriveDeviceID.Contains("PHYSICALDRIVE") ? true : false;
-                                        if (blnPhysical) {
-                                            debugprint(" -      見つけた。これを返す" + strPNPDeviceID);
-                                            return strPNPDeviceID;
+                                        // PHYSICALDRIVEを含むなら、ドライブレターの一致するディスクがないときにこれを返す
+                                        if (strDriveDeviceID.Contains("PHYSICALDRIVE") && strPhysicalPNPDeviceID == null) {
+                                            strPhysicalPNPDeviceID = strPNPDeviceID;
                                         }
                                     }
                                 }
@@ -539,7 +540,14 @@ namespace RemovableStorage {
                 }
             }
             
-            // Empty result means no USB or SCSI disk matched. The caller then skips the dialog.
+            if (strPhysicalPNPDeviceID != null) {
+                blnPhysical = true;
+                debugprint(" -      見つけた。これを返す" + strPhysicalPNPDeviceID);
+                return strPhysicalPNPDeviceID;
+            }
+            
+            // Empty result means no USB or SCSI disk matched, nor was one kept above. The caller
+            // then skips the dialog.
             debugprint(" -      見つからず");
             return string.Empty;
         }

@@ -140,11 +140,21 @@ namespace RemovableStorage.Tests {
             });
             Finished(DeviceHost.Send(form, SirialForm.DBT.DBT_DEVICEARRIVAL, "F:"));
 
+            // A USB disk whose PNP ID doesn't end in '0', listed before G:'s disk, is not taken for G:
+            // (the lookup's 6.2-or-higher branch; OSVersion here is the Linux kernel's).
+            string[] disks = File.ReadAllLines(table);
+            File.WriteAllLines(table, disks.Take(2).Concat(new[] {
+                "\\\\.\\PHYSICALDRIVE4 USB USBSTOR\\DISK&VEN_ABC&PROD_LUN1&REV_1.00\\444&1 H:",
+            }).Concat(disks.Skip(2)));
             IAsyncResult delivery = DeviceHost.Send(form, SirialForm.DBT.DBT_DEVICEARRIVAL, "G:");
             Press(Submit("CARD", "333&0", true), delivery, true);
             using (RegistryKey key = Submitted("333&0")) {
                 Assert.Equal(1, key.GetValue("Physical"));
             }
+
+            // F: is on no USB or SCSI disk: then that disk is taken, as a physical drive.
+            delivery = DeviceHost.Send(form, SirialForm.DBT.DBT_DEVICEARRIVAL, "F:");
+            Press(Submit("LUN1", "444&1", true), delivery, false);
         }
 
         [Fact]
