@@ -120,7 +120,7 @@ namespace RemovableStorage {
                 bits = (bits & 0x33333333) + ((bits >> 2) & 0x33333333);
                 bits = (bits & 0x0f0f0f0f) + ((bits >> 4) & 0x0f0f0f0f);
                 bits = (bits & 0x00ff00ff) + ((bits >> 8) & 0x00ff00ff);
-                return (int)((bits & 0x0000ffff) + ((bits >> 16) & 0x0000ffff));
+                return (bits & 0x0000ffff) + ((bits >> 16) & 0x0000ffff);
             }
         }
 
@@ -300,12 +300,12 @@ namespace RemovableStorage {
         /// </summary>
         /// <param name="m">メッセージ</param>
         protected override void WndProc(ref Message m) {
-            WM msg = (WM)(uint)m.Msg;
+            WM msg = (WM)m.Msg;
             if (msg == WM.WM_DEVICECHANGE) {
                 debugprint("WM_DEVICECHANGEきた");
                 // For WM_DEVICECHANGE, WParam holds the event type and LParam points at the
                 // broadcast header.
-                DBT dbt = (DBT)(uint)m.WParam.ToInt32();
+                DBT dbt = (DBT)m.WParam.ToInt32();
                 if (dbt == DBT.DBT_DEVICEARRIVAL || dbt == DBT.DBT_DEVICEREMOVECOMPLETE) {
                     debugprint("    dbt値:" + dbt);
                     string strDevice = string.Empty;
@@ -323,7 +323,7 @@ namespace RemovableStorage {
                     debugprint(strLine);
                     strLine = "    ";
                     for (int i = 0; i < 31; i++) {
-                        strLine += ((long)dbv.Unitmask & (1 << i)) != 0 ? "1" : "0";
+                        strLine += (dbv.Unitmask & (1 << i)) != 0 ? "1" : "0";
                     }
                     debugprint(strLine);
 
