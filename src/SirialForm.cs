@@ -203,7 +203,6 @@ namespace RemovableStorage {
             }
             
             private string getProductID(string strValue) {
-                var strResult = String.Empty;
                 var strIdentifier = String.Empty;
                 
                 try {
@@ -220,11 +219,9 @@ namespace RemovableStorage {
                     strIdentifier = strValue.Substring(intPos1, intPos2 - intPos1);
                 } catch {
                     strIdentifier = String.Empty;
-                } finally {
-                    strResult = strIdentifier;
                 }
                 
-                return strResult;
+                return strIdentifier;
             }
         }
 
@@ -430,8 +427,7 @@ namespace RemovableStorage {
         /// <param name="driveLetter">ドライブレター</param>
         /// <returns>結果</returns>
         private bool DelUSBStorageSerials(string driveLetter) {
-            bool blnResult = dictPrevID.Remove(driveLetter);
-            return blnResult;
+            return dictPrevID.Remove(driveLetter);
         }
 
         /// <summary>
