@@ -48,7 +48,7 @@ namespace RemovableStorage {
             // 以下のフィールドのレイアウトは
             // DEV_BROADCAST_VOLUME構造体とまったく同じです。
             private uint size;        // サイズ(DEV_BROADCAST_VOLUME構造体と同じ)
-            private uint devicetype;  // デバイスタイプ(DBT_DEVTYPE_VOLUMEのとき)
+            private uint devicetype;  // デバイスタイプ(DBT_DEVTYP_VOLUMEのとき)
             private uint reserved;    // 予約領域
             private uint unitmask;    // 影響を受けるデバイス(ビットマスク)
             private ushort flags;     // フラグ

@@ -22,7 +22,7 @@ namespace RemovableStorage.Stubs {
         public const string DISK_TABLE = "WMI_DISK_TABLE";
 
         private const int WM_DEVICECHANGE = 0x0219;
-        private const int DBT_DEVTYPE_VOLUME = 2;
+        private const int DBT_DEVTYP_VOLUME = 2;
 
         static void Main(string[] args) {
             if (Environment.GetEnvironmentVariable(DISK_TABLE) == null) {
@@ -117,7 +117,7 @@ namespace RemovableStorage.Stubs {
                 IntPtr lParam = Marshal.AllocHGlobal(20);
                 try {
                     Marshal.WriteInt32(lParam, 0, 20);                      // size
-                    Marshal.WriteInt32(lParam, 4, DBT_DEVTYPE_VOLUME);      // devicetype
+                    Marshal.WriteInt32(lParam, 4, DBT_DEVTYP_VOLUME);       // devicetype
                     Marshal.WriteInt32(lParam, 8, 0);                       // reserved
                     Marshal.WriteInt32(lParam, 12, 1 << (letter[0] - 'A'));   // unitmask
                     Marshal.WriteInt32(lParam, 16, 0);                      // flags and padding
