@@ -133,16 +133,16 @@ namespace RemovableStorage.Tests {
 
         [Fact]
         public void WmiFindsScsiDiskNotIdeAndPartitionlessDiskSetsPhysical() {
-            File.WriteAllLines(table, new[] {
+            string[] disks = {
                 "\\\\.\\PHYSICALDRIVE1 USB USBSTOR\\DISK&VEN_ABC&PROD_EMPTY&REV_1.00\\111&0",
                 "\\\\.\\PHYSICALDRIVE2 IDE IDE\\DISKHDD\\222&0 F:",
                 "\\\\.\\PHYSICALDRIVE3 SCSI SCSI\\DISK&VEN_XYZ&PROD_CARD&REV_2.00\\333&0 G:",
-            });
+            };
+            File.WriteAllLines(table, disks);
             Finished(DeviceHost.Send(form, SirialForm.DBT.DBT_DEVICEARRIVAL, "F:"));
 
             // A USB disk whose PNP ID doesn't end in '0', listed before G:'s disk, is not taken for G:
             // (the lookup's 6.2-or-higher branch; OSVersion here is the Linux kernel's).
-            string[] disks = File.ReadAllLines(table);
             File.WriteAllLines(table, disks.Take(2).Concat(new[] {
                 "\\\\.\\PHYSICALDRIVE4 USB USBSTOR\\DISK&VEN_ABC&PROD_LUN1&REV_1.00\\444&1 H:",
             }).Concat(disks.Skip(2)));
