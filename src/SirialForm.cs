@@ -92,7 +92,7 @@ namespace RemovableStorage {
             /// </summary>
             /// <returns>ドライブレター (例 A:)</returns>
             public string GetDriveLetter() {
-                // A zero mask, or a header of another device type (whose bytes there are no unit
+                // A zero mask, or a header of another device type (whose bytes there hold no unit
                 // mask), gives an empty string. This also happens when lParam was IntPtr.Zero,
                 // because every field then stays 0.
                 if (devicetype == DBT_DEVTYP_VOLUME && unitmask != 0) {
